@@ -9,7 +9,6 @@ using EventLiveCaptions.App.Services;
 using EventLiveCaptions.Core.Interfaces;
 using EventLiveCaptions.Core.Models;
 using EventLiveCaptions.Core.Services;
-using EventLiveCaptions.Roomboard;
 using EventLiveCaptions.Storage;
 using EventLiveCaptions.Transcription;
 using EventLiveCaptions.Translation;

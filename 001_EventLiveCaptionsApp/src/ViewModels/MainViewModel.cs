@@ -2,10 +2,8 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Threading;
 using EventLiveCaptions.App.Services;
-using EventLiveCaptions.Core.Configuration;
 using EventLiveCaptions.Core.Interfaces;
 using EventLiveCaptions.Core.Models;
-using EventLiveCaptions.Storage.Models;
 using Microsoft.Win32;
 
 namespace EventLiveCaptions.App.ViewModels;

@@ -14,7 +14,8 @@ public enum CaptionDisplayMode
 {
     OriginalOnly,
     TranslatedOnly,
-    OriginalPlusTranslated
+    OriginalPlusTranslated,
+    FinalExpanded
 }
 
 /// <summary>

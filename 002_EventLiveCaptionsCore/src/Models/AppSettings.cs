@@ -12,7 +12,9 @@ public sealed class AppSettings
     public string? AppTheme { get; set; }
     public BrandingSettings? Branding { get; set; }
     /// <summary>Root folder for transcript files.</summary>
-    public string? TranscriptRootFolder { get; set; }
+    public string? TranscriptRootFolder { get; set; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+        "Event Live Captions");
 
     public string? SelectedAudioDeviceId { get; set; }
     public string? SelectedTranscriptionProvider { get; set; }
@@ -42,9 +44,9 @@ public sealed class AppSettings
     public bool MenusLockedWhenCollapsed { get; set; }
 
     public bool ProfanityFilterEnabled { get; set; }
-    public ProfanityReplacementMode ProfanityReplacementMode { get; set; } = ProfanityReplacementMode.Mask;
+    public ProfanityReplacementMode ProfanityReplacementMode { get; set; } = ProfanityReplacementMode.Asterisks;
     /// <summary>
-    /// Default replacement text for filtered words; ProfanityReplacementMode starts as Mask.
+    /// Default replacement text for filtered words; ProfanityReplacementMode starts as Asterisks.
     /// </summary>
     public string ProfanityCustomReplacement { get; set; } = "[filtered]";
     public bool SaveFilteredTextToTranscript { get; set; }
@@ -110,5 +112,11 @@ public sealed class AppSettings
     /// </summary>
     public List<string> WhitelistTerms { get; set; } = [];
 
-    public string? ModelRootFolder { get; set; }
+    /// <summary>
+    /// Models are large downloads, so they live in local app data rather than a roaming folder.
+    /// </summary>
+    public string? ModelRootFolder { get; set; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "EventLiveCaptions",
+        "Models");
 }

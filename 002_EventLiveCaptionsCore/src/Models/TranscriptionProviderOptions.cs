@@ -1,0 +1,13 @@
+namespace EventLiveCaptions.Core.Models;
+
+/// <summary>
+/// RealtimeModel drives live captions; PreloadRealtimeModel also loads the primary model for the
+/// history polish pass.
+/// </summary>
+public sealed record TranscriptionProviderOptions(
+    bool TranslateToEnglish,
+    string? InputLanguage,
+    LocalModelInfo? RealtimeModel,
+    string? RealtimeModelPath,
+    bool PreloadRealtimeModel,
+    string? InitialPrompt);

@@ -1,0 +1,38 @@
+namespace EventLiveCaptions.Tests;
+
+/// <summary>
+/// A fresh folder under the temp path, deleted with the test class.
+/// </summary>
+internal sealed class TestFolder : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("elc-tests-").FullName;
+
+    public string Combine(params string[] parts) => System.IO.Path.Combine([Path, .. parts]);
+
+    public void Dispose()
+    {
+        try
+        {
+            Directory.Delete(Path, recursive: true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
+
+/// <summary>
+/// Records reports on the reporting thread; Progress&lt;T&gt; would post them later.
+/// </summary>
+internal sealed class ListProgress<T> : IProgress<T>
+{
+    public List<T> Reports { get; } = [];
+
+    public void Report(T value)
+    {
+        lock (Reports)
+        {
+            Reports.Add(value);
+        }
+    }
+}
