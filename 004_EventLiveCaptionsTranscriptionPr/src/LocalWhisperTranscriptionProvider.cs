@@ -21,6 +21,22 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
     private const float SpeechRmsThreshold = 0.0035f;
     private const string ExternalCudaLibraryPathVariable = "ELC_WHISPER_CUDA_LIBRARY_PATH";
 
+    /// <summary>
+    /// The native files the CUDA runtime pack provides; the app's runtime check reads the same
+    /// list.
+    /// </summary>
+    public static readonly IReadOnlyList<string> RequiredCudaNativeFiles = new[]
+        {
+            "whisper.dll",
+            "ggml-whisper.dll",
+            "ggml-base-whisper.dll",
+            "ggml-cpu-whisper.dll",
+            "ggml-cuda-whisper.dll",
+            "cublas64_13.dll",
+            "cublasLt64_13.dll",
+            "cudart64_13.dll"
+        };
+
     private static readonly TimeSpan LoopDelay = TimeSpan.FromMilliseconds(15);
     private static readonly TimeSpan QuickCaptionInterval = TimeSpan.FromMilliseconds(180);
     private static readonly TimeSpan SilenceToFinalize = TimeSpan.FromMilliseconds(380);
@@ -982,19 +998,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
     private static void EnsureCudaRuntimeAvailable()
     {
         var externalLibraryPath = Environment.GetEnvironmentVariable(ExternalCudaLibraryPathVariable);
-        var requiredNativeFiles = new[]
-        {
-            "whisper.dll",
-            "ggml-whisper.dll",
-            "ggml-base-whisper.dll",
-            "ggml-cpu-whisper.dll",
-            "ggml-cuda-whisper.dll",
-            "cublas64_13.dll",
-            "cublasLt64_13.dll",
-            "cudart64_13.dll"
-        };
-
-        var missingFiles = requiredNativeFiles
+        var missingFiles = RequiredCudaNativeFiles
             .Where(file => !FindNativeDependency(file))
             .ToArray();
         if (missingFiles.Length > 0)
