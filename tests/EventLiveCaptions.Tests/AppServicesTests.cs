@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using EventLiveCaptions.App.Services;
 using EventLiveCaptions.Stubs;
@@ -33,10 +31,7 @@ public sealed class LicenseClientTests
     [Fact]
     public async Task AServerThatDoesNotAnswerMakesTheCallThrow()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = TestPorts.FreeTcpPort();
 
         await Assert.ThrowsAsync<HttpRequestException>(() => _client.ValidateAsync($"http://127.0.0.1:{port}", Request));
     }

@@ -36,3 +36,24 @@ internal sealed class ListProgress<T> : IProgress<T>
         }
     }
 }
+
+internal static class TestPorts
+{
+    /// <summary>
+    /// A loopback port that was free a moment ago; nothing listens on it after this returns.
+    /// </summary>
+    public static int FreeTcpPort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public static int FreeUdpPort()
+    {
+        using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        return ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+}
