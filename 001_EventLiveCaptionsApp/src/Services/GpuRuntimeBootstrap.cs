@@ -1,3 +1,4 @@
+using System.IO;
 using EventLiveCaptions.Transcription.Providers;
 
 namespace EventLiveCaptions.App.Services;

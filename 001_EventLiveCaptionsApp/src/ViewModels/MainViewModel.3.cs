@@ -124,7 +124,7 @@ public sealed partial class MainViewModel : ObservableObject, IRoomAgentControll
         if (CheckForUpdatesOnStartup && !string.IsNullOrWhiteSpace(UpdateFeedUrl))
         {
             // Not awaited; a current version produces no message.
-            _ = CheckForUpdatesAsync(silentIfCurrent: true);
+            _ = CheckForUpdatesAsync(isStartupCheck: true);
         }
 
         if (RoomAgentEnabled)
