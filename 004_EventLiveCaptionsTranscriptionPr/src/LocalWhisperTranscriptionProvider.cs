@@ -25,17 +25,17 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
     /// The native files the CUDA runtime pack provides; the app's runtime check reads the same
     /// list.
     /// </summary>
-    public static readonly IReadOnlyList<string> RequiredCudaNativeFiles = new[]
-        {
-            "whisper.dll",
-            "ggml-whisper.dll",
-            "ggml-base-whisper.dll",
-            "ggml-cpu-whisper.dll",
-            "ggml-cuda-whisper.dll",
-            "cublas64_13.dll",
-            "cublasLt64_13.dll",
-            "cudart64_13.dll"
-        };
+    public static readonly IReadOnlyList<string> RequiredCudaNativeFiles =
+    [
+        "whisper.dll",
+        "ggml-whisper.dll",
+        "ggml-base-whisper.dll",
+        "ggml-cpu-whisper.dll",
+        "ggml-cuda-whisper.dll",
+        "cublas64_13.dll",
+        "cublasLt64_13.dll",
+        "cudart64_13.dll"
+    ];
 
     private static readonly TimeSpan LoopDelay = TimeSpan.FromMilliseconds(15);
     private static readonly TimeSpan QuickCaptionInterval = TimeSpan.FromMilliseconds(180);

@@ -1,4 +1,5 @@
 using System.IO;
+using EventLiveCaptions.Storage.Settings;
 
 namespace EventLiveCaptions.App.Services;
 
@@ -11,9 +12,7 @@ public static class AppLog
     private static readonly object SyncRoot = new();
 
     private static readonly string LogPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "SELRENO",
-        "EventLiveCaptions",
+        Path.GetDirectoryName(JsonSettingsService.GetDefaultSettingsPath())!,
         "app.log");
 
     public static void Info(string message) => Write("INFO", message);

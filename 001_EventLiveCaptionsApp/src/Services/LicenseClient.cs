@@ -29,19 +29,14 @@ public sealed class LicenseClient
 {
     private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
 
-    public Task<LicenseCheckResponse?> ActivateAsync(string? serverUrl, LicenseActivationRequest request, CancellationToken cancellationToken = default)
+    public Task<LicenseCheckResponse?> ActivateAsync(string serverUrl, LicenseActivationRequest request, CancellationToken cancellationToken = default)
         => PostAsync(serverUrl, "api/license/activate", request, cancellationToken);
 
-    public Task<LicenseCheckResponse?> ValidateAsync(string? serverUrl, LicenseActivationRequest request, CancellationToken cancellationToken = default)
+    public Task<LicenseCheckResponse?> ValidateAsync(string serverUrl, LicenseActivationRequest request, CancellationToken cancellationToken = default)
         => PostAsync(serverUrl, "api/license/validate", request, cancellationToken);
 
-    private static async Task<LicenseCheckResponse?> PostAsync(string? serverUrl, string path, LicenseActivationRequest request, CancellationToken cancellationToken)
+    private static async Task<LicenseCheckResponse?> PostAsync(string serverUrl, string path, LicenseActivationRequest request, CancellationToken cancellationToken)
     {
-        if (string.IsNullOrWhiteSpace(serverUrl))
-        {
-            throw new InvalidOperationException("License server URL is required.");
-        }
-
         using var response = await HttpClient.PostAsJsonAsync(serverUrl.Trim().TrimEnd('/') + "/" + path, request, cancellationToken);
         try
         {

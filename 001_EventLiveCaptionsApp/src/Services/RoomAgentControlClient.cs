@@ -44,8 +44,9 @@ public sealed class RoomAgentControlClient
             throw new UnauthorizedAccessException("The room refused the access token; pair with it again.");
         }
 
-        // A refused pairing still carries its result; any other failure carries only a message.
-        if (!response.IsSuccessStatusCode && !(typeof(T) == typeof(RoomAgentPairingResult) && response.StatusCode == HttpStatusCode.Forbidden))
+        // The host answers a refusal (403) with the full result; any other failure carries only
+        // a message.
+        if (!response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.Forbidden)
         {
             var refusal = await response.Content.ReadFromJsonAsync<RoomAgentMessage>(cancellationToken);
             throw new HttpRequestException(refusal?.Message ?? $"Room answered {(int)response.StatusCode} {response.ReasonPhrase}.");

@@ -7,8 +7,6 @@ namespace EventLiveCaptions.App.ViewModels;
 /// </summary>
 public sealed record CaptionLineViewModel(CaptionLine Line)
 {
-    public string TimeText => Line.Timestamp.ToString("HH:mm:ss");
-
     public string Text => Line.DisplayText;
 }
 

@@ -29,7 +29,6 @@ public sealed partial class MainViewModel
             return;
 
         LiveCaptionText = _textFilter.Apply(args.Text, _settings).Text;
-        _liveCaptionRevision++;
         RefreshVisibleOutputText();
     }
 
@@ -68,7 +67,6 @@ public sealed partial class MainViewModel
             // Only a new caption settles the live line; a polish arrives while the next one is
             // already being spoken.
             LiveCaptionText = string.Empty;
-            _liveCaptionRevision++;
         }
 
         if (args.IsDraft)

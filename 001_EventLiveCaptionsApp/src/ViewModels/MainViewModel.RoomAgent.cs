@@ -1,7 +1,7 @@
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using EventLiveCaptions.App.Services;
+using EventLiveCaptions.Storage.Settings;
 
 namespace EventLiveCaptions.App.ViewModels;
 
@@ -117,10 +117,9 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>
-    /// 24 random bytes as 48 lowercase hex characters, the same form the settings service makes.
+    /// The same form of token the settings service generates for a fresh install.
     /// </summary>
-    private static string GenerateRoomAgentToken()
-        => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+    private static string GenerateRoomAgentToken() => JsonSettingsService.GenerateRoomAgentToken();
 
     private ControlRoomViewModel MergeControlRoom(RoomAgentDiscoveryAnnouncement announcement)
     {

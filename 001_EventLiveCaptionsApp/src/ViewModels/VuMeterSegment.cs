@@ -7,9 +7,9 @@ namespace EventLiveCaptions.App.ViewModels;
 /// </summary>
 public sealed class VuMeterSegment : ObservableObject
 {
-    private double _opacity = UnlitOpacity;
-
     public const double UnlitOpacity = 0.15;
+
+    private double _opacity = UnlitOpacity;
 
     public VuMeterSegment(double thresholdDb, Brush brush)
     {

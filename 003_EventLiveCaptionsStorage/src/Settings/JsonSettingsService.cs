@@ -210,13 +210,13 @@ public sealed class JsonSettingsService : ISettingsService
         return settings;
     }
 
-    private static string GenerateRoomAgentToken()
+    public static string GenerateRoomAgentToken()
     {
         // 24 random bytes become 48 lowercase hex characters.
         return Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
     }
 
-    private static string GetDefaultSettingsPath()
+    public static string GetDefaultSettingsPath()
     {
         return Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
