@@ -13,6 +13,7 @@ public sealed class TextFilterServiceTests
         var result = _filter.Apply("the elc team", new AppSettings { WhitelistTerms = ["ELC"] });
 
         Assert.Equal(new TextFilterResult("the ELC team", true), result);
+        Assert.Equal("welcome to ELC", _filter.Apply("welcome to elc", new AppSettings { WhitelistTerms = ["ELC"] }).Text);
     }
 
     [Theory]

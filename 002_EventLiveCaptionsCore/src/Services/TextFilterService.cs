@@ -32,11 +32,9 @@ public sealed partial class TextFilterService : ITextFilterService
         var output = text;
         foreach (var term in whitelistTerms.Where(t => !string.IsNullOrWhiteSpace(t)).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            // No word boundaries here: every case-insensitive occurrence is rewritten, including
-            // inside longer words.
             output = Regex.Replace(
                 output,
-                Regex.Escape(term.Trim()),
+                BuildExactWordPattern(term.Trim()),
                 term.Trim(),
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
