@@ -92,18 +92,21 @@ public sealed class NAudioCaptureService : IAudioCaptureService, IDisposable
 
     public Task StopAsync()
     {
+        IWaveIn[] captures;
         lock (_syncRoot)
         {
-            foreach (var capture in _captures)
-            {
-                capture.RecordingStopped -= OnRecordingStopped;
-                capture.StopRecording();
-                capture.Dispose();
-            }
-
+            captures = [.. _captures];
             _captures.Clear();
             _sources.Clear();
             IsCapturing = false;
+        }
+
+        // Outside the lock: Dispose joins the capture thread, whose data handler takes the lock.
+        foreach (var capture in captures)
+        {
+            capture.RecordingStopped -= OnRecordingStopped;
+            capture.StopRecording();
+            capture.Dispose();
         }
 
         return Task.CompletedTask;
@@ -197,6 +200,7 @@ public sealed class NAudioCaptureService : IAudioCaptureService, IDisposable
     private void OnRecordingStopped(object? sender, StoppedEventArgs args)
     {
         // A stop that was not asked for means the device went away or failed.
+        IsCapturing = false;
         StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Audio capture stopped: " + (args.Exception?.Message ?? "device unavailable."), IsError: true));
         DeviceDisconnected?.Invoke(this, EventArgs.Empty);
     }
