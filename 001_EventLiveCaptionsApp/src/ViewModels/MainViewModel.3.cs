@@ -480,6 +480,11 @@ public sealed partial class MainViewModel : ObservableObject, IRoomAgentControll
                     realtimeModelState?.IsDownloaded == true ? realtimeModelState.LocalPath : null,
                     PreloadRealtimeModel: SelectedTranscriptionProvider == "Local Whisper",
                     BuildWhisperInitialPrompt()));
+            if (TranslationEnabled && SelectedTranslationModel is not null)
+            {
+                await _translationProvider.InitializeAsync(SelectedTranslationModel.Model, SelectedTranslationModel.LocalPath);
+            }
+
             await _activeTranscriptionProvider.StartAsync();
             // The provider may start without throwing yet not be running; captioning then stays
             // off and audio capture is never started.
