@@ -32,6 +32,11 @@ public sealed class RoomAgentHost : IDisposable
     public string Endpoint { get; private set; } = string.Empty;
 
     /// <summary>
+    /// The token that status and commands are checked against, as given to the last start.
+    /// </summary>
+    public string AccessToken { get; private set; } = string.Empty;
+
+    /// <summary>
     /// A running host is stopped first, so new options always take effect.
     /// </summary>
     public async Task StartAsync(RoomAgentOptions options, IRoomAgentController controller)
@@ -67,6 +72,7 @@ public sealed class RoomAgentHost : IDisposable
         _discoveryCancellation = new CancellationTokenSource();
         _ = AnswerDiscoveryAsync(discoveryListener, controller, _discoveryCancellation.Token);
         Endpoint = $"http://{(address.Equals(IPAddress.Any) ? Environment.MachineName : address.ToString())}:{options.Port}";
+        AccessToken = options.AccessToken;
     }
 
     public void Stop()

@@ -513,6 +513,20 @@ public sealed partial class MainViewModel : ObservableObject, IRoomAgentControll
         {
             AppLog.Error(ex, "Caption start failed.");
             IsCaptioning = false;
+            // A provider that started before the failure is stopped, so it does not keep running
+            // into the next start.
+            if (_activeTranscriptionProvider is { IsRunning: true } startedProvider)
+            {
+                try
+                {
+                    await startedProvider.StopAsync().WaitAsync(TimeSpan.FromSeconds(2));
+                }
+                catch (Exception stopEx)
+                {
+                    AppLog.Error(stopEx, "Transcription stop after a failed start failed.");
+                }
+            }
+
             SessionStatus = "Caption start failed";
             AudioStatus = $"Start failed: {ex.Message}";
         }

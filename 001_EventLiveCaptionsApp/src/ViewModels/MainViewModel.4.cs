@@ -720,8 +720,10 @@ public sealed partial class MainViewModel : ObservableObject, IRoomAgentControll
 
         // Pairing stops on the first match, so a PIN pairs only one controller.
         StopRoomAgentPairing();
-        // The view token is copied into settings before saving, so the token handed to the
-        // controller is the persisted one.
+        // The running host's token goes to the view and settings before saving, so the token
+        // handed to the controller is the one the host checks and the persisted one; a
+        // regenerated token that was never saved is dropped.
+        RoomAgentAccessToken = _roomAgentHost.AccessToken;
         _settings.RoomAgentAccessToken = RoomAgentAccessToken;
         await _settingsService.SaveAsync(_settings);
         RoomAgentStatus = string.IsNullOrWhiteSpace(request.ControllerName)
