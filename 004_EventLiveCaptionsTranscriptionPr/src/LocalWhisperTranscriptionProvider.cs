@@ -466,7 +466,10 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
 
     private string TakeDraftFinalCaption()
     {
-        return NormalizeCaption(_lastInterimCaption);
+        // The last interim text is set again from the promoted draft after an utterance is
+        // taken, so text equal to that draft belongs to the previous utterance and is not reused.
+        var caption = NormalizeCaption(_lastInterimCaption);
+        return IsDuplicateDraftFinal(caption) ? string.Empty : caption;
     }
 
     private float[] TakeFinalUtterance()
@@ -592,8 +595,11 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
     {
         var stopwatch = Stopwatch.StartNew();
         // An interim caption already shown is reused as the finished caption; the utterance is
-        // only transcribed again when no interim text exists.
-        var finalCaption = NormalizeCaption(draftCaption);
+        // transcribed again when no interim text exists, or when polish is off and the utterance
+        // is longer than the 1.4 s window the interim text came from.
+        var finalCaption = !_enableFinalPolish && samples.Length > QuickWindowSamples
+            ? string.Empty
+            : NormalizeCaption(draftCaption);
         if (string.IsNullOrWhiteSpace(finalCaption))
         {
             finalCaption = await TranscribeSamplesAsync(samples, cancellationToken, waitForProcessor: true, useQuickProcessor: true);
@@ -772,6 +778,9 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
 
         try
         {
+            // A transcription from a stopped session may get the lock only after its processor
+            // was disposed, so it ends here instead of using it.
+            cancellationToken.ThrowIfCancellationRequested();
             var captions = new List<string>();
             await foreach (var segment in processor.ProcessAsync(samples, cancellationToken))
             {
@@ -953,10 +962,23 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
 
     private void DisposeProcessor()
     {
-        _processor?.Dispose();
-        _processor = null;
-        _quickProcessor?.Dispose();
-        _quickProcessor = null;
+        // Both processor locks are held while the processors go, so a background transcription
+        // still running on the stopped session finishes before its native context is freed.
+        _processorLock.Wait();
+        _quickProcessorLock.Wait();
+        try
+        {
+            _processor?.Dispose();
+            _processor = null;
+            _quickProcessor?.Dispose();
+            _quickProcessor = null;
+        }
+        finally
+        {
+            _quickProcessorLock.Release();
+            _processorLock.Release();
+        }
+
         _quickFactory?.Dispose();
         _quickFactory = null;
         _factory?.Dispose();

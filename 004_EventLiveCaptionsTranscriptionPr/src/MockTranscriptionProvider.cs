@@ -37,6 +37,12 @@ public sealed class MockTranscriptionProvider : ITranscriptionProvider
 
     public Task StartAsync(CancellationToken cancellationToken = default)
     {
+        // A loop already ended by the caller's token is stopped first, so the restart goes ahead.
+        if (IsRunning && _runTask is { IsCanceled: true })
+        {
+            StopAsync().GetAwaiter().GetResult();
+        }
+
         // A second start while running is ignored, so only one loop ever raises caption events.
         if (IsRunning)
         {

@@ -30,6 +30,17 @@ public sealed class MockTranscriptionProviderTests
         Assert.True(received[1].IsFinal);
         Assert.All(received, args => Assert.Equal("Welcome to the Event Live Captions system.", args.Text));
         Assert.False(provider.IsRunning);
+
+        // A loop ended by the caller's token does not leave the provider marked running.
+        using var cancellation = new CancellationTokenSource();
+        await provider.StartAsync(cancellation.Token);
+        cancellation.Cancel();
+        await Task.Delay(100);
+        var restarted = new TaskCompletionSource();
+        provider.InterimTextReceived += (_, _) => restarted.TrySetResult();
+        await provider.StartAsync();
+        await restarted.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await provider.StopAsync();
     }
 }
 
