@@ -48,6 +48,11 @@ public sealed class JsonSettingsServiceTests : IDisposable
         Assert.Equal(CaptionDisplayMode.FinalExpanded, loaded.CaptionLayout.DisplayMode);
         Assert.Equal(settings.RoomAgentAccessToken, loaded.RoomAgentAccessToken);
         Assert.True(Directory.Exists(_folder.Combine("models", "SpeechToText")));
+
+        // A transcript folder that cannot be created now does not discard the stored settings.
+        settings.TranscriptRootFolder = Path.Combine(SettingsPath, "transcripts");
+        await service.SaveAsync(settings);
+        Assert.Equal(["ELC"], (await service.LoadAsync()).WhitelistTerms);
     }
 
     [Fact]

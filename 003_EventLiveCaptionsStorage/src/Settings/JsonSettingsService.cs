@@ -130,10 +130,18 @@ public sealed class JsonSettingsService : ISettingsService
 
     private static void EnsureDefaultFolders(AppSettings settings)
     {
-        Directory.CreateDirectory(settings.TranscriptRootFolder);
-        Directory.CreateDirectory(settings.ModelRootFolder);
-        Directory.CreateDirectory(Path.Combine(settings.ModelRootFolder, "SpeechToText"));
-        Directory.CreateDirectory(Path.Combine(settings.ModelRootFolder, "Translation"));
+        try
+        {
+            Directory.CreateDirectory(settings.TranscriptRootFolder);
+            Directory.CreateDirectory(settings.ModelRootFolder);
+            Directory.CreateDirectory(Path.Combine(settings.ModelRootFolder, "SpeechToText"));
+            Directory.CreateDirectory(Path.Combine(settings.ModelRootFolder, "Translation"));
+        }
+        catch (IOException)
+        {
+            // A folder on a drive that is not there now is created again when it is used, so
+            // the stored settings are kept rather than taken for a failed load.
+        }
     }
 
     private static AppSettings NormalizeLoadedSettings(AppSettings? settings)
