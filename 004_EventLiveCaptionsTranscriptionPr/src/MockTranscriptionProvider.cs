@@ -37,7 +37,8 @@ public sealed class MockTranscriptionProvider : ITranscriptionProvider
 
     public Task StartAsync(CancellationToken cancellationToken = default)
     {
-        // A loop already ended by the caller's token is stopped first, so the restart goes ahead.
+        // A loop already ended by the caller's token is stopped first, so the restart goes ahead;
+        // with the loop ended, the stop completes at once and waiting on it cannot block.
         if (IsRunning && _runTask is { IsCanceled: true })
         {
             StopAsync().GetAwaiter().GetResult();
