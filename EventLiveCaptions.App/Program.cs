@@ -3,7 +3,7 @@ using Velopack;
 namespace EventLiveCaptions.App;
 
 /// <summary>
-/// App.xaml sits under src/, so WPF generates no Main; this one runs Velopack's install and
+/// App.xaml is built as a page, so WPF generates no Main; this one runs Velopack's install and
 /// update hooks first, then the app with the file it was opened with, if any.
 /// </summary>
 public static class Program
