@@ -21,6 +21,10 @@ using EventLiveCaptions.Translation;
 
 namespace EventLiveCaptions.App.ViewModels;
 
+/// <summary>
+/// What the view model drives outside itself: portable files, model and CUDA runtime downloads,
+/// the licence, updates and the room agent host.
+/// </summary>
 public sealed partial class MainViewModel : ObservableObject, IRoomAgentController, IDisposable
 {
     private async Task SaveBrandingFileAsync()

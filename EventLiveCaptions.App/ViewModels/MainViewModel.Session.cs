@@ -18,6 +18,10 @@ using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace EventLiveCaptions.App.ViewModels;
 
+/// <summary>
+/// Start-up and the caption session: side panels, devices, monitors and models, starting and
+/// stopping captions, the output window and the file pickers.
+/// </summary>
 public sealed partial class MainViewModel : ObservableObject, IRoomAgentController, IDisposable
 {
     public bool RightPanelCollapsed

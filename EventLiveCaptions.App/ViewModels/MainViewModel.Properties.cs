@@ -6,6 +6,10 @@ using EventLiveCaptions.Core.Models;
 
 namespace EventLiveCaptions.App.ViewModels;
 
+/// <summary>
+/// The bound properties: licence, branding, captions, output layout and colours, the QR panel,
+/// folders, downloads, updates, the room agent and the side panels.
+/// </summary>
 public sealed partial class MainViewModel : ObservableObject, IRoomAgentController, IDisposable
 {
     public string LicenseServerUrl
