@@ -201,7 +201,7 @@ public sealed class NAudioCaptureService : IAudioCaptureService, IDisposable
     {
         // A stop that was not asked for means the device went away or failed.
         IsCapturing = false;
-        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Audio capture stopped: " + (args.Exception?.Message ?? "device unavailable."), IsError: true));
+        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Audio capture stopped: " + (args.Exception?.Message ?? "device unavailable."), isError: true));
         DeviceDisconnected?.Invoke(this, EventArgs.Empty);
     }
 

@@ -6,10 +6,10 @@ namespace EventLiveCaptions.Core.Models;
 /// </summary>
 public sealed class ProviderStatusChangedEventArgs : EventArgs
 {
-    public ProviderStatusChangedEventArgs(string status, bool IsError = false)
+    public ProviderStatusChangedEventArgs(string status, bool isError = false)
     {
         Status = status;
-        this.IsError = IsError;
+        IsError = isError;
     }
 
     public string Status { get; }
@@ -23,12 +23,12 @@ public sealed class TranscriptionTextEventArgs : EventArgs
     /// IsFinal and IsDraft are independent flags; latency is null when the sender did not measure
     /// it.
     /// </summary>
-    public TranscriptionTextEventArgs(string text, bool IsFinal, double? LatencyMilliseconds = null, bool IsInterimStabilized = false)
+    public TranscriptionTextEventArgs(string text, bool isFinal, double? latencyMilliseconds = null, bool isDraft = false)
     {
         Text = text;
-        this.IsFinal = IsFinal;
-        this.LatencyMilliseconds = LatencyMilliseconds;
-        IsDraft = IsInterimStabilized;
+        IsFinal = isFinal;
+        LatencyMilliseconds = latencyMilliseconds;
+        IsDraft = isDraft;
     }
 
     public string Text { get; }

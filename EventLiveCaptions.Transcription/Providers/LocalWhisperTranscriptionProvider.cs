@@ -102,7 +102,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
         var hasRealtimeModel = !string.IsNullOrWhiteSpace(options?.RealtimeModelPath) && File.Exists(options.RealtimeModelPath);
         if (!hasPrimaryModel && !hasRealtimeModel)
         {
-            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Local Whisper realtime model is not downloaded yet.", IsError: true));
+            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Local Whisper realtime model is not downloaded yet.", isError: true));
             return;
         }
 
@@ -151,7 +151,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
                 && _enableFinalPolish == enableFinalPolish
                 && string.Equals(_initialPrompt, resolvedInitialPrompt, StringComparison.Ordinal))
             {
-                StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs(BuildReadyStatus(resolvedQuickPath, resolvedPath, null), IsError: false));
+                StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs(BuildReadyStatus(resolvedQuickPath, resolvedPath, null), isError: false));
                 return;
             }
 
@@ -196,12 +196,12 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
                 : (options?.TranslateToEnglish ?? false)
                     ? " Selected .en model transcribes English only; translation disabled."
                     : string.Empty;
-            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs(BuildReadyStatus(resolvedQuickPath, resolvedPath, languageMode), IsError: false));
+            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs(BuildReadyStatus(resolvedQuickPath, resolvedPath, languageMode), isError: false));
         }
         catch (Exception ex)
         {
             DisposeProcessor();
-            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper failed to load model: {ex.Message}", IsError: true));
+            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper failed to load model: {ex.Message}", isError: true));
         }
         finally
         {
@@ -217,7 +217,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
             if (_quickProcessor is null)
             {
                 IsRunning = false;
-                StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Local Whisper cannot start because no realtime model is loaded.", IsError: true));
+                StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Local Whisper cannot start because no realtime model is loaded.", isError: true));
                 return;
             }
 
@@ -258,7 +258,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
             _runCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             IsRunning = true;
             _workerTask = Task.Run(() => ProcessLoopAsync(_runCancellation.Token), _runCancellation.Token);
-            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Local Whisper listening in realtime mode.", IsError: false));
+            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Local Whisper listening in realtime mode.", isError: false));
         }
         finally
         {
@@ -380,7 +380,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
             }
             catch (Exception ex)
             {
-                StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper error: {ex.Message}", IsError: true));
+                StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper error: {ex.Message}", isError: true));
                 // After an unexpected error the loop pauses one second so a repeating failure does
                 // not flood status events.
                 await Task.Delay(TimeSpan.FromSeconds(1), CancellationToken.None);
@@ -531,7 +531,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper quick caption skipped: {ex.Message}", IsError: true));
+                    StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper quick caption skipped: {ex.Message}", isError: true));
                 }
             }
             finally
@@ -566,8 +566,8 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
         }
 
         _lastPromotedInterimCaption = caption;
-        FinalTextReceived?.Invoke(this, new TranscriptionTextEventArgs(caption, IsFinal: true, LatencyMilliseconds: 0, IsInterimStabilized: true));
-        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Historical caption updated from realtime text.", IsError: false));
+        FinalTextReceived?.Invoke(this, new TranscriptionTextEventArgs(caption, isFinal: true, latencyMilliseconds: 0, isDraft: true));
+        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Historical caption updated from realtime text.", isError: false));
     }
 
     private void StartDraftFinalTranscription(float[] samples, string draftCaption, CancellationToken cancellationToken)
@@ -585,7 +585,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper realtime history skipped: {ex.Message}", IsError: true));
+                    StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper realtime history skipped: {ex.Message}", isError: true));
                 }
             }
         }, CancellationToken.None);
@@ -615,8 +615,8 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
         _lastPromotedInterimCaption = finalCaption;
         _lastInterimCaption = finalCaption;
         var latency = stopwatch.Elapsed.TotalMilliseconds;
-        FinalTextReceived?.Invoke(this, new TranscriptionTextEventArgs(finalCaption, IsFinal: true, LatencyMilliseconds: latency, IsInterimStabilized: true));
-        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Historical caption drafted in {latency:0} ms.", IsError: false));
+        FinalTextReceived?.Invoke(this, new TranscriptionTextEventArgs(finalCaption, isFinal: true, latencyMilliseconds: latency, isDraft: true));
+        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Historical caption drafted in {latency:0} ms.", isError: false));
     }
 
     private void StartFinalTranscription(float[] samples, CancellationToken cancellationToken)
@@ -643,7 +643,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
         // is queued, and the running worker picks the new job up from the queue.
         if (Interlocked.CompareExchange(ref _finalPolishWorkerInFlight, 1, 0) != 0)
         {
-            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Polish queued behind live captions.", IsError: false));
+            StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Polish queued behind live captions.", isError: false));
             return;
         }
 
@@ -660,7 +660,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper final caption skipped: {ex.Message}", IsError: true));
+                    StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Local Whisper final caption skipped: {ex.Message}", isError: true));
                 }
             }
             finally
@@ -733,8 +733,8 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
         // The revision counter is bumped on every new interim caption and on stop.
         Interlocked.Increment(ref _interimPromotionRevision);
         var latency = stopwatch.Elapsed.TotalMilliseconds;
-        InterimTextReceived?.Invoke(this, new TranscriptionTextEventArgs(caption, IsFinal: false, LatencyMilliseconds: latency, IsInterimStabilized: false));
-        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Realtime caption in {latency:0} ms.", IsError: false));
+        InterimTextReceived?.Invoke(this, new TranscriptionTextEventArgs(caption, isFinal: false, latencyMilliseconds: latency, isDraft: false));
+        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs($"Realtime caption in {latency:0} ms.", isError: false));
     }
 
     private async Task TranscribeFinalAsync(float[] samples, CancellationToken cancellationToken)
@@ -748,8 +748,8 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
 
         _lastFinalCaption = caption;
         var latency = stopwatch.Elapsed.TotalMilliseconds;
-        FinalTextReceived?.Invoke(this, new TranscriptionTextEventArgs(caption, IsFinal: true, LatencyMilliseconds: latency, IsInterimStabilized: false));
-        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Polish pass completed after live output.", IsError: false));
+        FinalTextReceived?.Invoke(this, new TranscriptionTextEventArgs(caption, isFinal: true, latencyMilliseconds: latency, isDraft: false));
+        StatusChanged?.Invoke(this, new ProviderStatusChangedEventArgs("Polish pass completed after live output.", isError: false));
     }
 
     private async Task<string> TranscribeSamplesAsync(

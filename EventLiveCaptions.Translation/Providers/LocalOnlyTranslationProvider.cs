@@ -46,7 +46,7 @@ public sealed class LocalOnlyTranslationProvider : ITranslationProvider
                 this,
                 new ProviderStatusChangedEventArgs(
                     "Translation skipped: no local translation runtime is configured.",
-                    IsError: true));
+                    isError: true));
 
             return Task.FromResult(text);
         }
@@ -57,7 +57,7 @@ public sealed class LocalOnlyTranslationProvider : ITranslationProvider
             this,
             new ProviderStatusChangedEventArgs(
                 "Translation runtime is pending; original caption preserved.",
-                IsError: true));
+                isError: true));
 
         return Task.FromResult(text);
     }
