@@ -12,11 +12,11 @@ namespace EventLiveCaptions.Transcription.Providers;
 public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, IDisposable
 {
     private const int RequiredSampleRate = 16000;
-    private const int QuickMinimumSamples = 16000 * 500 / 1000;
-    private const int QuickWindowSamples = 16000 * 1400 / 1000;
-    private const int FinalMinimumSamples = 16000 * 800 / 1000;
-    private const int MaximumUtteranceSamples = 16000 * 8;
-    private const int MaximumBufferedSamples = 16000 * 30;
+    private const int QuickMinimumSamples = RequiredSampleRate * 500 / 1000;
+    private const int QuickWindowSamples = RequiredSampleRate * 1400 / 1000;
+    private const int FinalMinimumSamples = RequiredSampleRate * 800 / 1000;
+    private const int MaximumUtteranceSamples = RequiredSampleRate * 8;
+    private const int MaximumBufferedSamples = RequiredSampleRate * 30;
     private const int MaxQueuedFinalPolishJobs = 8;
     private const float SpeechRmsThreshold = 0.0035f;
     private const string ExternalCudaLibraryPathVariable = "ELC_WHISPER_CUDA_LIBRARY_PATH";
