@@ -38,12 +38,10 @@ public sealed partial class MainViewModel
         return true;
     }
 
-    private RoomAgentHealth CreateRoomAgentHealth() => CreateRoomAgentSnapshot();
-
     /// <summary>
     /// Reports the saved room settings, the ones the running host was started with.
     /// </summary>
-    private RoomAgentHealth CreateRoomAgentSnapshot()
+    private RoomAgentHealth CreateRoomAgentHealth()
         => new(
             RoomAgentProduct,
             GetAppVersion(),
@@ -61,7 +59,7 @@ public sealed partial class MainViewModel
 
     private RoomAgentDiscoveryAnnouncement CreateRoomAgentDiscoveryAnnouncement()
     {
-        var health = CreateRoomAgentSnapshot();
+        var health = CreateRoomAgentHealth();
         var addresses = NetworkInterface.GetAllNetworkInterfaces()
             .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback)
             .SelectMany(adapter => adapter.GetIPProperties().UnicastAddresses)

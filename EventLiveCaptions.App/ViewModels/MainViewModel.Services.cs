@@ -733,7 +733,7 @@ public sealed partial class MainViewModel : ObservableObject, IRoomAgentControll
         RoomAgentStatus = string.IsNullOrWhiteSpace(request.ControllerName)
             ? "Room paired with a controller."
             : "Room paired with " + request.ControllerName + ".";
-        return new RoomAgentPairingResult(true, "Room paired.", _settings.RoomAgentAccessToken, CreateRoomAgentSnapshot());
+        return new RoomAgentPairingResult(true, "Room paired.", _settings.RoomAgentAccessToken, CreateRoomAgentHealth());
     }
 
     private async Task DiscoverRoomsAsync()
