@@ -303,7 +303,7 @@ public sealed partial class MainViewModel : ObservableObject, IRoomAgentControll
                         sourceLanguage,
                         realtimeModelState?.Model,
                         realtimeModelState?.IsDownloaded == true ? realtimeModelState.LocalPath : null,
-                        PreloadRealtimeModel: true,
+                        EnableFinalPolish: true,
                         BuildWhisperInitialPrompt()));
             }
             catch (Exception ex)
@@ -482,7 +482,7 @@ public sealed partial class MainViewModel : ObservableObject, IRoomAgentControll
                     SourceLanguage,
                     realtimeModelState?.Model,
                     realtimeModelState?.IsDownloaded == true ? realtimeModelState.LocalPath : null,
-                    PreloadRealtimeModel: SelectedTranscriptionProvider == "Local Whisper",
+                    EnableFinalPolish: SelectedTranscriptionProvider == "Local Whisper",
                     BuildWhisperInitialPrompt()));
             if (TranslationEnabled && SelectedTranslationModel is not null)
             {

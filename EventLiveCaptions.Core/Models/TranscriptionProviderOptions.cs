@@ -1,7 +1,7 @@
 namespace EventLiveCaptions.Core.Models;
 
 /// <summary>
-/// RealtimeModel drives live captions; PreloadRealtimeModel also loads the primary model for the
+/// RealtimeModel drives live captions; EnableFinalPolish also loads the primary model for the
 /// history polish pass.
 /// </summary>
 public sealed record TranscriptionProviderOptions(
@@ -9,5 +9,5 @@ public sealed record TranscriptionProviderOptions(
     string? InputLanguage,
     LocalModelInfo? RealtimeModel,
     string? RealtimeModelPath,
-    bool PreloadRealtimeModel,
+    bool EnableFinalPolish,
     string? InitialPrompt);

@@ -106,7 +106,7 @@ public sealed class LocalWhisperTranscriptionProvider : ITranscriptionProvider, 
             return;
         }
 
-        var enableFinalPolish = (options?.PreloadRealtimeModel ?? false) && hasPrimaryModel;
+        var enableFinalPolish = (options?.EnableFinalPolish ?? false) && hasPrimaryModel;
         var resolvedQuickPath = hasRealtimeModel
             ? Path.GetFullPath(options!.RealtimeModelPath!)
             : Path.GetFullPath(modelPath);
